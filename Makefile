@@ -12,10 +12,8 @@ all: build/001/BrariRen.Security.dll build/001/libadvapi32.so build/001/Example.
 	build/002/BrariRen.Security.dll build/002/libcoredll.so build/002/Example.exe
 
 build/001/BrariRen.Security.dll: $(SRC001)
-	mkdir -p $(@D)
-	$(MCS) -target:library -d:TRACE $(REFS) -out:$@ $^
-
 build/002/BrariRen.Security.dll: $(SRC002)
+build/001/BrariRen.Security.dll build/002/BrariRen.Security.dll:
 	mkdir -p $(@D)
 	$(MCS) -target:library -d:TRACE $(REFS) -out:$@ $^
 

@@ -46,7 +46,7 @@ static void load_providers(void)
 	}
 }
 
-static BOOL acquire(HANDLE *phProv, const char *container, const char *name, DWORD type)
+BOOL CryptAcquireContextA(HANDLE *phProv, const char *container, const char *name, DWORD type, DWORD flags)
 {
 	struct provider *prov;
 
@@ -61,14 +61,10 @@ static BOOL acquire(HANDLE *phProv, const char *container, const char *name, DWO
 	return 1;
 }
 
-BOOL CryptAcquireContextA(HANDLE *phProv, const char *container, const char *name, DWORD type, DWORD flags)
-{
-	return acquire(phProv, container, name, type);
-}
-
+/* Part 002's name for the same entry point. */
 BOOL CryptAcquireContext(HANDLE *phProv, const char *container, const char *name, DWORD type, DWORD flags)
 {
-	return acquire(phProv, container, name, type);
+	return CryptAcquireContextA(phProv, container, name, type, flags);
 }
 
 BOOL CryptReleaseContext(HANDLE hProv, DWORD flags)
@@ -81,7 +77,7 @@ BOOL CryptCreateHash(HANDLE hProv, DWORD alg, HANDLE hKey, DWORD flags, HANDLE *
 {
 	struct hash *h;
 
-	if (hProv == 0 || alg != CALG_MD5)
+	if (alg != CALG_MD5)
 		return 0;
 	h = calloc(1, sizeof *h);
 	h->md = EVP_MD_CTX_new();
@@ -102,13 +98,6 @@ BOOL CryptDestroyHash(HANDLE hHash)
 	EVP_MD_CTX_free(h->md);
 	free(h);
 	return 1;
-}
-
-static void md5(const unsigned char *data, size_t len, unsigned char *out)
-{
-	unsigned int outlen;
-
-	EVP_Digest(data, len, out, &outlen, EVP_md5(), NULL);
 }
 
 /* Starts the key's cipher afresh for one direction: at its first use, after a
@@ -158,17 +147,17 @@ BOOL CryptDeriveKey(HANDLE hProv, DWORD alg, HANDLE hBaseData, DWORD flags, HAND
 	else
 	{
 		/* 24 bytes from two hashes of the value XORed into 0x36 and 0x5C pads. */
+		static const unsigned char fill[2] = { 0x36, 0x5C };
 		unsigned char pad[64], out[32];
-		int i;
+		int i, j;
 
-		memset(pad, 0x36, sizeof pad);
-		for (i = 0; i < 16; i++)
-			pad[i] ^= value[i];
-		md5(pad, sizeof pad, out);
-		memset(pad, 0x5C, sizeof pad);
-		for (i = 0; i < 16; i++)
-			pad[i] ^= value[i];
-		md5(pad, sizeof pad, out + 16);
+		for (j = 0; j < 2; j++)
+		{
+			memset(pad, fill[j], sizeof pad);
+			for (i = 0; i < 16; i++)
+				pad[i] ^= value[i];
+			EVP_Digest(pad, sizeof pad, out + 16 * j, &len, EVP_md5(), NULL);
+		}
 		memcpy(k->bytes, out, 24);
 	}
 	k->cipher = EVP_CIPHER_CTX_new();
@@ -186,12 +175,15 @@ BOOL CryptDestroyKey(HANDLE hKey)
 	return 1;
 }
 
-static BOOL run(struct key *k, int encrypt, unsigned char *data, int len)
+/* Runs the key's cipher over data in place; a Final call leaves it to start afresh. */
+static BOOL run(struct key *k, int encrypt, BOOL final, unsigned char *data, int len)
 {
 	int outlen;
 
 	if (k->direction != encrypt && !start(k, encrypt))
 		return 0;
+	if (final)
+		k->direction = -1;
 	return len == 0 || EVP_CipherUpdate(k->cipher, data, &outlen, data, len);
 }
 
@@ -199,7 +191,6 @@ BOOL CryptEncrypt(HANDLE hKey, HANDLE hHash, BOOL final, DWORD flags, unsigned c
 {
 	struct key *k = (struct key *) hKey;
 	DWORD len = *pdwDataLen, needed = len;
-	BOOL ok;
 
 	if (k->alg == CALG_3DES)
 	{
@@ -214,24 +205,19 @@ BOOL CryptEncrypt(HANDLE hKey, HANDLE hHash, BOOL final, DWORD flags, unsigned c
 	if (needed > dwBufLen)
 		return 0;
 	memset(data + len, (int) (needed - len), needed - len);
-	ok = run(k, 1, data, needed);
-	if (final)
-		k->direction = -1;
-	return ok;
+	return run(k, 1, final, data, needed);
 }
 
 BOOL CryptDecrypt(HANDLE hKey, HANDLE hHash, BOOL final, DWORD flags, unsigned char *data, DWORD *pdwDataLen)
 {
 	struct key *k = (struct key *) hKey;
 	DWORD len = *pdwDataLen, pad, i;
-	BOOL ok;
 
 	if (k->alg == CALG_3DES && len % 8 != 0)
 		return 0;
-	ok = run(k, 0, data, len);
-	if (final)
-		k->direction = -1;
-	if (ok && final && k->alg == CALG_3DES)
+	if (!run(k, 0, final, data, len))
+		return 0;
+	if (final && k->alg == CALG_3DES)
 	{
 		pad = len ? data[len - 1] : 0;
 		if (pad < 1 || pad > 8)
@@ -241,5 +227,5 @@ BOOL CryptDecrypt(HANDLE hKey, HANDLE hHash, BOOL final, DWORD flags, unsigned c
 				return 0;
 		*pdwDataLen = len - pad;
 	}
-	return ok;
+	return 1;
 }
