@@ -84,6 +84,12 @@ namespace BrariRen.Security.Tests
 			Assert.AreEqual(22, cipherText.Length);
 			Assert.AreNotEqual("48656C6C6F20776F726C64", cipherText.ToUpper());
 			Assert.AreEqual("Hello world", encoder.DecryptA(Password, cipherText));
+
+			// A failed decryption gives nothing, not the text of the call before.
+			encoder.Algorithm = TripleDes;
+			cipherText = encoder.EncryptA(Password, "Hello world");
+			Assert.AreEqual("Hello world", encoder.DecryptA(Password, cipherText));
+			Assert.AreEqual(string.Empty, encoder.DecryptA("wrong", cipherText));
 		}
 
 		[Test]
@@ -95,6 +101,11 @@ namespace BrariRen.Security.Tests
 
 			Assert.AreEqual(text.Length * 4, cipherText.Length);
 			Assert.AreEqual(text, encoder.DecryptW(Password, cipherText));
+
+			encoder.Algorithm = TripleDes;
+			cipherText = encoder.EncryptW(Password, text);
+			Assert.AreEqual(text, encoder.DecryptW(Password, cipherText));
+			Assert.AreEqual(string.Empty, encoder.DecryptW("wrong", cipherText));
 		}
 
 		[Test]
@@ -103,9 +114,6 @@ namespace BrariRen.Security.Tests
 			string plainFile = Path.GetTempFileName();
 			string cipherFile = Path.GetTempFileName();
 			string resultFile = Path.GetTempFileName();
-			byte [] data = new byte[200];
-			new Random(7).NextBytes(data);
-			File.WriteAllBytes(plainFile, data);
 
 			try
 			{
@@ -113,12 +121,28 @@ namespace BrariRen.Security.Tests
 				encoder.Algorithm = TripleDes;
 				encoder.ConversionBufferSize = 64;
 
-				Assert.IsTrue(encoder.EncryptFile(Password, plainFile, cipherFile));
-				Assert.IsTrue(encoder.DecryptFile(Password, cipherFile, resultFile));
+				// Each file size, then the size of its ciphertext: the last 8
+				// bytes padded to a block; a last chunk padded to a whole chunk;
+				// whole chunks and then a block of padding.
+				int [] sizes = { 200, 208, 60, 64, 128, 136 };
 
-				// Three whole chunks, then the last 8 bytes padded to a block.
-				Assert.AreEqual(208, new FileInfo(cipherFile).Length);
-				Assert.AreEqual(data, File.ReadAllBytes(resultFile));
+				for(int i = 0; i < sizes.Length; i += 2)
+				{
+					byte [] data = new byte[sizes[i]];
+					new Random(7).NextBytes(data);
+					File.WriteAllBytes(plainFile, data);
+
+					Assert.IsTrue(encoder.EncryptFile(Password, plainFile, cipherFile));
+					Assert.IsTrue(encoder.DecryptFile(Password, cipherFile, resultFile));
+
+					Assert.AreEqual(sizes[i + 1], new FileInfo(cipherFile).Length);
+					Assert.AreEqual(data, File.ReadAllBytes(resultFile));
+				}
+
+				// A chunk that fails is not passed over as a success.
+				Assert.IsFalse(encoder.DecryptFile("wrong", cipherFile, resultFile));
+				encoder.ConversionBufferSize = 100;
+				Assert.IsFalse(encoder.EncryptFile(Password, plainFile, cipherFile));
 			}
 			finally
 			{

@@ -278,6 +278,7 @@ namespace BrariRen.Security
 				this.TestTimer();
 
 				this._originalString = plainText;
+				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
 				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
@@ -296,6 +297,7 @@ namespace BrariRen.Security
 				this.TestTimer();
 
 				this._encryptedString = encryptedText;
+				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
 				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
@@ -314,6 +316,7 @@ namespace BrariRen.Security
 				this.TestTimer();
 
 				this._originalString = plainText;
+				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 				
 				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
@@ -332,6 +335,7 @@ namespace BrariRen.Security
 				this.TestTimer();
 
 				this._encryptedString = encryptedText;
+				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 
 				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
@@ -348,7 +352,8 @@ namespace BrariRen.Security
 			{
 				bool opResult = false;
 
-				byte [] buffer = new byte[this._bufferSize];
+				// One block more than a chunk, for the padding of the final block.
+				byte [] buffer = new byte[this._bufferSize + 8];
 
 				FileStream plainFile = new FileStream(this._plainFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 				BinaryReader br = new BinaryReader(plainFile);
@@ -368,10 +373,10 @@ namespace BrariRen.Security
 					int bytesRemaining = 0;
 
 					// Process the file in chunks.
-					while((readCount = br.Read(buffer, 0, bufferLength)) != 0)
+					while((readCount = br.Read(buffer, 0, this._bufferSize)) != 0)
 					{
 						bytesRemaining = readCount;
-						final = (readCount < bufferLength) ? 1 : 0;
+						final = (plainFile.Position == plainFile.Length) ? 1 : 0;
 
 						// Though scary looking, this is the way CSP's expect the bytes.
 						// You guarantee the size of buffer and provide an argument
@@ -379,6 +384,10 @@ namespace BrariRen.Security
 						if(CryptoApi.CryptEncrypt(hKey, IntPtr.Zero, final, 0, buffer, ref bytesRemaining, bufferLength))
 						{
 							bw.Write(buffer, 0, bytesRemaining);
+						}
+						else
+						{
+							return false;
 						}
 					}
 
@@ -433,13 +442,17 @@ namespace BrariRen.Security
 						bytesRemaining = readCount;
 
 						// Specify this chunk is the last.
-						final = (bytesRemaining < bufferLength) ? 1 : 0;
+						final = (cipherFile.Position == cipherFile.Length) ? 1 : 0;
 					
 						// Attempt to decrypt the buffer.
 						if(CryptoApi.CryptDecrypt(hKey, IntPtr.Zero, final, 0, buffer, ref bytesRemaining))
 						{
 							// Decryption successfull, write the buffer to its new home.
 							bw.Write(buffer, 0, bytesRemaining);
+						}
+						else
+						{
+							return false;
 						}
 					}
 

@@ -125,6 +125,7 @@ namespace BrariRen.Security.CryptoText {
         public string EncryptA(string encryptionPassword, string plainText) {
             ShowTrialNotice();
             currentPlainText = plainText;
+            currentEncryptedText = string.Empty;
             textEncoding = Encoding.ASCII;
             BrariRen.Security.NativeCrypto.RunWithDerivedKey(encryptionPassword, textEncoding, highEncryption, algorithmId, new BrariRen.Security.NativeCrypto.KeyCallback(EncryptPlainText));
             return currentEncryptedText;
@@ -133,6 +134,7 @@ namespace BrariRen.Security.CryptoText {
         public string DecryptA(string encryptionPassword, string encryptedText) {
             ShowTrialNotice();
             currentEncryptedText = encryptedText;
+            currentPlainText = string.Empty;
             textEncoding = Encoding.ASCII;
             BrariRen.Security.NativeCrypto.RunWithDerivedKey(encryptionPassword, textEncoding, highEncryption, algorithmId, new BrariRen.Security.NativeCrypto.KeyCallback(DecryptEncryptedText));
             return currentPlainText;
@@ -141,6 +143,7 @@ namespace BrariRen.Security.CryptoText {
         public string EncryptW(string encryptionPassword, string plainText) {
             ShowTrialNotice();
             currentPlainText = plainText;
+            currentEncryptedText = string.Empty;
             textEncoding = Encoding.Unicode;
             BrariRen.Security.NativeCrypto.RunWithDerivedKey(encryptionPassword, textEncoding, highEncryption, algorithmId, new BrariRen.Security.NativeCrypto.KeyCallback(EncryptPlainText));
             return currentEncryptedText;
@@ -149,6 +152,7 @@ namespace BrariRen.Security.CryptoText {
         public string DecryptW(string encryptionPassword, string encryptedText) {
             ShowTrialNotice();
             currentEncryptedText = encryptedText;
+            currentPlainText = string.Empty;
             textEncoding = Encoding.Unicode;
             BrariRen.Security.NativeCrypto.RunWithDerivedKey(encryptionPassword, textEncoding, highEncryption, algorithmId, new BrariRen.Security.NativeCrypto.KeyCallback(DecryptEncryptedText));
             return currentPlainText;
@@ -160,7 +164,8 @@ namespace BrariRen.Security.CryptoText {
             outputFilePath = outputFile;
             return BrariRen.Security.NativeCrypto.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, highEncryption, algorithmId, delegate (System.IntPtr keyHandle) {
                 bool success = false;
-                byte[] buffer = new byte[conversionBufferSize];
+                // One block more than a chunk, for the padding of the final block.
+                byte[] buffer = new byte[conversionBufferSize + 8];
                 FileStream inputStream = new FileStream(inputFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 BinaryReader reader = new BinaryReader(inputStream);
                 FileStream outputStream = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -170,11 +175,14 @@ namespace BrariRen.Security.CryptoText {
                     int bufferLength = buffer.Length;
                     int final = 0;
                     int dataLength = 0;
-                    while ((bytesRead = reader.Read(buffer, 0, bufferLength)) != 0) {
+                    while ((bytesRead = reader.Read(buffer, 0, conversionBufferSize)) != 0) {
                         dataLength = bytesRead;
-                        final = ((bytesRead < bufferLength) ? 1 : 0);
+                        final = ((inputStream.Position == inputStream.Length) ? 1 : 0);
                         if (BrariRen.Security.NativeCrypto.CryptEncrypt(keyHandle, IntPtr.Zero, final, 0, buffer, ref dataLength, bufferLength)) {
                             writer.Write(buffer, 0, dataLength);
+                        }
+                        else {
+                            return false;
                         }
                     }
                     success = true;
@@ -209,9 +217,12 @@ namespace BrariRen.Security.CryptoText {
                     int dataLength = 0;
                     while ((bytesRead = reader.Read(buffer, 0, bufferLength)) != 0) {
                         dataLength = bytesRead;
-                        final = ((bytesRead < bufferLength) ? 1 : 0);
+                        final = ((inputStream.Position == inputStream.Length) ? 1 : 0);
                         if (BrariRen.Security.NativeCrypto.CryptDecrypt(keyHandle, IntPtr.Zero, final, 0, buffer, ref dataLength)) {
                             writer.Write(buffer, 0, dataLength);
+                        }
+                        else {
+                            return false;
                         }
                     }
                     success = true;
