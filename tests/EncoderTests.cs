@@ -121,21 +121,21 @@ namespace BrariRen.Security.Tests
 				encoder.Algorithm = TripleDes;
 				encoder.ConversionBufferSize = 64;
 
-				// Each file size, then the size of its ciphertext: the last 8
+				// Each file size and the size of its ciphertext: the last 8
 				// bytes padded to a block; a last chunk padded to a whole chunk;
 				// whole chunks and then a block of padding.
-				int [] sizes = { 200, 208, 60, 64, 128, 136 };
+				int [,] sizes = { { 200, 208 }, { 60, 64 }, { 128, 136 } };
 
-				for(int i = 0; i < sizes.Length; i += 2)
+				for(int i = 0; i < sizes.GetLength(0); i++)
 				{
-					byte [] data = new byte[sizes[i]];
+					byte [] data = new byte[sizes[i, 0]];
 					new Random(7).NextBytes(data);
 					File.WriteAllBytes(plainFile, data);
 
 					Assert.IsTrue(encoder.EncryptFile(Password, plainFile, cipherFile));
 					Assert.IsTrue(encoder.DecryptFile(Password, cipherFile, resultFile));
 
-					Assert.AreEqual(sizes[i + 1], new FileInfo(cipherFile).Length);
+					Assert.AreEqual(sizes[i, 1], new FileInfo(cipherFile).Length);
 					Assert.AreEqual(data, File.ReadAllBytes(resultFile));
 				}
 
