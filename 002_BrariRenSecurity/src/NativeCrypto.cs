@@ -56,10 +56,10 @@ namespace BrariRen.Security {
         private static bool DeriveKey(IntPtr providerHandle, IntPtr hashHandle, ref IntPtr keyHandle, bool highEncryption, uint algorithmId) {
             bool derived = false;
             if (highEncryption) {
-                derived = CryptDeriveKey(providerHandle, algorithmId, hashHandle, 1, ref keyHandle);
+                derived = CryptDeriveKey(providerHandle, algorithmId, hashHandle, CryptExportable, ref keyHandle);
             }
-            else if (algorithmId == 26625) {
-                derived = CryptDeriveKey(providerHandle, algorithmId, hashHandle, 1, ref keyHandle);
+            else if (algorithmId == Rc4Algorithm) {
+                derived = CryptDeriveKey(providerHandle, algorithmId, hashHandle, CryptExportable, ref keyHandle);
             }
             else {
                 derived = false;
@@ -68,9 +68,9 @@ namespace BrariRen.Security {
         }
 
         private static bool AcquireContext(ref IntPtr providerHandle, bool highEncryption) {
-            bool acquired = 0 != CryptAcquireContext(ref providerHandle, System.IntPtr.Zero, ((highEncryption ? "Microsoft Enhanced Cryptographic Provider v1.0" : "Microsoft Base Cryptographic Provider v1.0")), 1, 0xf0000000);
+            bool acquired = 0 != CryptAcquireContext(ref providerHandle, IntPtr.Zero, (highEncryption ? EnhancedProvider : BaseProvider), ProvRsaFull, CryptVerifyContext);
             if (!acquired) {
-                string message = string.Format("{0} bit RC4 encryption is not available from the {1} provider on this machine. (AcquireContext).", (highEncryption ? "128" : "40"), (highEncryption ? "Microsoft Enhanced Cryptographic Provider v1.0" : "Microsoft Base Cryptographic Provider v1.0"));
+                string message = string.Format("{0} bit RC4 encryption is not available from the {1} provider on this machine. (AcquireContext).", (highEncryption ? "128" : "40"), (highEncryption ? EnhancedProvider : BaseProvider));
                 throw new Exception(message);
             }
             return acquired;
@@ -80,12 +80,12 @@ namespace BrariRen.Security {
             bool available = true;
             IntPtr providerHandle = IntPtr.Zero;
             try {
-                int result = CryptAcquireContext(ref providerHandle, IntPtr.Zero, ((highEncryption ? "Microsoft Enhanced Cryptographic Provider v1.0" : "Microsoft Base Cryptographic Provider v1.0")), 1, 0xf0000000);
+                int result = CryptAcquireContext(ref providerHandle, IntPtr.Zero, (highEncryption ? EnhancedProvider : BaseProvider), ProvRsaFull, CryptVerifyContext);
                 if (result == 0) {
-                    result = CryptAcquireContext(ref providerHandle, IntPtr.Zero, ((highEncryption ? "Microsoft Enhanced Cryptographic Provider v1.0" : "Microsoft Base Cryptographic Provider v1.0")), 1, 0xf0000008);
+                    result = CryptAcquireContext(ref providerHandle, IntPtr.Zero, (highEncryption ? EnhancedProvider : BaseProvider), ProvRsaFull, CryptVerifyContext | CryptNewKeyset);
                     if (result == 0) {
                         available = false;
-                        string message = string.Format("The default key container for the '{0}' provider could not be opened on this machine.", (highEncryption ? "Microsoft Enhanced Cryptographic Provider v1.0" : "Microsoft Base Cryptographic Provider v1.0"));
+                        string message = string.Format("The default key container for the '{0}' provider could not be opened on this machine.", (highEncryption ? EnhancedProvider : BaseProvider));
                         if (highEncryption) {
                             message += " (Is 128bit High Encryption installed on this machine?).";
                         }
@@ -97,7 +97,7 @@ namespace BrariRen.Security {
                 if (providerHandle != IntPtr.Zero) {
                     // Clean up
 
-                    CryptReleaseContext(providerHandle, 0);
+                    CryptReleaseContext(providerHandle, NoFlags);
                 }
             }
             return available;
@@ -111,10 +111,10 @@ namespace BrariRen.Security {
             bool providerAvailable = IsProviderAvailable(highEncryption);
             if (providerAvailable && AcquireContext(ref providerHandle, highEncryption)) {
                 try {
-                    if (CryptCreateHash(providerHandle, 0x8003, IntPtr.Zero, 0, ref hashHandle)) {
+                    if (CryptCreateHash(providerHandle, Md5Algorithm, IntPtr.Zero, NoFlags, ref hashHandle)) {
                         try {
                             byte[] passwordBytes = Encoding.ASCII.GetBytes(password);
-                            if (CryptHashData(hashHandle, passwordBytes, passwordBytes.Length, 0)) {
+                            if (CryptHashData(hashHandle, passwordBytes, passwordBytes.Length, NoFlags)) {
                                 if (DeriveKey(providerHandle, hashHandle, ref keyHandle, highEncryption, algorithmId)) {
                                     try {
                                         result = callback(keyHandle);
@@ -146,7 +146,7 @@ namespace BrariRen.Security {
                     if (providerHandle != IntPtr.Zero) {
                         // Clean up
 
-                        CryptReleaseContext(providerHandle, 0);
+                        CryptReleaseContext(providerHandle, NoFlags);
                     }
                 }
             }

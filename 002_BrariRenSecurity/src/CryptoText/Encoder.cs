@@ -42,11 +42,11 @@ namespace BrariRen.Security.CryptoText {
                 if (Enum.IsDefined(typeof(AlgorithmEnum), value)) {
                     algorithm = value;
                     if (algorithm == AlgorithmEnum.alg3DES) {
-                        algorithmId = 26115;
+                        algorithmId = BrariRen.Security.NativeCrypto.TripleDesAlgorithm;
                         HighEncryption = true;
                     }
                     else {
-                        algorithmId = 26625;
+                        algorithmId = BrariRen.Security.NativeCrypto.Rc4Algorithm;
                     }
                 }
                 else {
@@ -65,7 +65,7 @@ namespace BrariRen.Security.CryptoText {
             }
         }
 
-        [DefaultValue(16384)]
+        [DefaultValue(DefaultConversionBufferSize)]
         public int ConversionBufferSize {
             get {
                 return conversionBufferSize;
@@ -83,10 +83,10 @@ namespace BrariRen.Security.CryptoText {
             textEncoding = Encoding.ASCII;
             highEncryption = false;
             algorithm = AlgorithmEnum.algRC4;
-            algorithmId = 26625;
+            algorithmId = BrariRen.Security.NativeCrypto.Rc4Algorithm;
             inputFilePath = string.Empty;
             outputFilePath = string.Empty;
-            conversionBufferSize = 16384;
+            conversionBufferSize = DefaultConversionBufferSize;
             version = string.Empty;
             trialMessage = string.Empty;
         }
