@@ -65,17 +65,17 @@ namespace BrariRen.Security
 		/// <summary>
 		/// Constant for the RC4 algorithm identifier.
 		/// </summary>
-		public const uint Rc4Algorithm = (uint)26625;
+		public const uint Rc4Algorithm = 26625;
 
 		/// <summary>
 		/// Constant for the Triple DES algorithm identifier.
 		/// </summary>
-		public const uint TripleDesAlgorithm = (uint)26115;
+		public const uint TripleDesAlgorithm = 26115;
 
 		/// <summary>
 		/// Constant for the MD5 algorithm identifier.
 		/// </summary>
-		public const uint HashAlgMd5 = (uint)32771;
+		public const uint HashAlgMd5 = 32771;
 
 		#endregion
 

@@ -240,7 +240,7 @@ namespace BrariRen.Security
 				}
 				else
 				{
-					int ErrorCode = Marshal.GetLastWin32Error();
+					Marshal.GetLastWin32Error();
 				}
 
 				return Result;
@@ -281,7 +281,7 @@ namespace BrariRen.Security
 				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
 
 				return this._encryptedString;
 			}
@@ -300,7 +300,7 @@ namespace BrariRen.Security
 				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
 
 				return this._originalString;
 			}
@@ -319,7 +319,7 @@ namespace BrariRen.Security
 				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 				
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
 
 				return this._encryptedString;
 			}
@@ -338,7 +338,7 @@ namespace BrariRen.Security
 				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
 
 				return this._originalString;
 			}
@@ -484,9 +484,7 @@ namespace BrariRen.Security
 				this._plainFile = inputFile;
 				this._cipherFile = outputFile;
 
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncodeFile));
-
-				return Result;
+				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncodeFile));
 			}
 
 			/// <summary>
@@ -503,9 +501,7 @@ namespace BrariRen.Security
 				this._plainFile = outputFile;
 				this._cipherFile = inputFile;
 
-				bool Result = CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecodeFile));
-
-				return Result;
+				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecodeFile));
 			}
 
 			/// <summary>
