@@ -208,13 +208,13 @@ namespace BrariRen.Security
 
 			try
 			{
-				int ErrorCode = AcquireContext(ref pProv, IntPtr.Zero, (UseHighEncryption ? MS_ENHANCED_PROVIDER : MS_BASE_PROVIDER), PROV_RSA_FULL, CRYPT_VERIFYCONTEXT);
+				int AcquireResult = AcquireContext(ref pProv, IntPtr.Zero, (UseHighEncryption ? MS_ENHANCED_PROVIDER : MS_BASE_PROVIDER), PROV_RSA_FULL, CRYPT_VERIFYCONTEXT);
 
-				if(ErrorCode == 0)
+				if(AcquireResult == 0)
 				{
-					ErrorCode = AcquireContext(ref pProv, IntPtr.Zero, (UseHighEncryption ? MS_ENHANCED_PROVIDER : MS_BASE_PROVIDER), PROV_RSA_FULL, (CRYPT_VERIFYCONTEXT | CRYPT_NEWKEYSET));
+					AcquireResult = AcquireContext(ref pProv, IntPtr.Zero, (UseHighEncryption ? MS_ENHANCED_PROVIDER : MS_BASE_PROVIDER), PROV_RSA_FULL, (CRYPT_VERIFYCONTEXT | CRYPT_NEWKEYSET));
 				
-					if(ErrorCode == 0)
+					if(AcquireResult == 0)
 					{
 						Result = false;
 						String Message = String.Format("The default key container for the '{0}' provider could not be opened on this machine.", (UseHighEncryption ? MS_ENHANCED_PROVIDER : MS_BASE_PROVIDER));
@@ -239,7 +239,7 @@ namespace BrariRen.Security
 			return Result;
 		}
 
-		internal static bool RunWithDerivedKey(string EncryptionPassword, Encoding bytesEncoding, bool UseHighEncryption, uint Algorithm, KeyCallback eedPointer)
+		internal static bool RunWithDerivedKey(string EncryptionPassword, Encoding bytesEncoding, bool UseHighEncryption, uint Algorithm, KeyCallback Callback)
 		{
 			IntPtr hProv = IntPtr.Zero;
 			IntPtr hHash = IntPtr.Zero;
@@ -269,7 +269,7 @@ namespace BrariRen.Security
 								{
 									try
 									{
-										ProcessResult = eedPointer(hKey);
+										ProcessResult = Callback(hKey);
 									}
 									finally
 									{

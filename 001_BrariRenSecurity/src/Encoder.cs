@@ -61,7 +61,7 @@ namespace BrariRen.Security
 			/// <summary>
 			/// Internal reference to encoding algorithm to be used.
 			/// </summary>
-			private uint _defalg = CryptoApi.Rc4Algorithm;
+			private uint _algorithmId = CryptoApi.Rc4Algorithm;
 
 			/// <summary>
 			/// Plaintext file used in file encryption/decryption.
@@ -130,12 +130,12 @@ namespace BrariRen.Security
 
 						if(_alg == AlgorithmEnum.TripleDes)
 						{
-							_defalg = CryptoApi.TripleDesAlgorithm;
+							_algorithmId = CryptoApi.TripleDesAlgorithm;
 							HighEncryption = true;
 						}
 						else
 						{
-							_defalg = CryptoApi.Rc4Algorithm;
+							_algorithmId = CryptoApi.Rc4Algorithm;
 						}
 					}
 					else
@@ -281,7 +281,7 @@ namespace BrariRen.Security
 				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
-				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.EncryptWithKey));
 
 				return this._encryptedString;
 			}
@@ -300,7 +300,7 @@ namespace BrariRen.Security
 				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.ASCII;
 
-				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.DecryptWithKey));
 
 				return this._originalString;
 			}
@@ -319,7 +319,7 @@ namespace BrariRen.Security
 				this._encryptedString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 				
-				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.EncryptWithKey));
 
 				return this._encryptedString;
 			}
@@ -338,7 +338,7 @@ namespace BrariRen.Security
 				this._originalString = string.Empty;
 				this._encoding = System.Text.Encoding.Unicode;
 
-				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecryptWithKey));
+				CryptoApi.RunWithDerivedKey(encryptionPassword, this._encoding, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.DecryptWithKey));
 
 				return this._originalString;
 			}
@@ -484,7 +484,7 @@ namespace BrariRen.Security
 				this._plainFile = inputFile;
 				this._cipherFile = outputFile;
 
-				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.EncodeFile));
+				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.EncodeFile));
 			}
 
 			/// <summary>
@@ -501,7 +501,7 @@ namespace BrariRen.Security
 				this._plainFile = outputFile;
 				this._cipherFile = inputFile;
 
-				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._defalg, new CryptoApi.KeyCallback(this.DecodeFile));
+				return CryptoApi.RunWithDerivedKey(encryptionPassword, System.Text.Encoding.ASCII, this._highencryption, this._algorithmId, new CryptoApi.KeyCallback(this.DecodeFile));
 			}
 
 			/// <summary>
